@@ -59,6 +59,7 @@ public class PipeServerHostedService : IHostedService
     {
         // Every command, including a failed or unknown one, gets version, licence and update
         // status added below.
+        updates.NoteUiRequest();
         var response = Handle(request, runner, updates, license, logger);
         response.ServiceVersion = AppVersion.Current;
         // Licence is read again after handling, so an InstallLicense reply already carries the new

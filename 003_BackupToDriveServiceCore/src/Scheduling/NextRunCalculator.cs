@@ -2,7 +2,7 @@ namespace BackupToDriveService.Core.Scheduling;
 
 public static class NextRunCalculator
 {
-    public static DateTime? GetNextRun(IEnumerable<TriggerDefinition> triggers, DateTime from)
+    public static DateTime? GetNextRun(this IEnumerable<TriggerDefinition> triggers, DateTime from)
     {
         DateTime? earliest = null;
 

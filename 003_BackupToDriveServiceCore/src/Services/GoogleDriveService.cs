@@ -125,7 +125,7 @@ public class GoogleDriveService
             Parents = new List<string> { driveFolderId }
         };
 
-        await using var stream = new FileStream(localFilePath, FileMode.Open, FileAccess.Read);
+        using var stream = new FileStream(localFilePath, FileMode.Open, FileAccess.Read);
         var request = service.Files.Create(fileMetadata, stream, "application/zip");
         request.Fields = "id, name, createdTime";
 

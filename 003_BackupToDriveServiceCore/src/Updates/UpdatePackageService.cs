@@ -103,8 +103,8 @@ public class UpdatePackageService
                 response.EnsureSuccessStatusCode();
                 long total = response.Content.Headers.ContentLength ?? manifest.SizeBytes;
 
-                await using Stream source = await response.Content.ReadAsStreamAsync(cancellationToken);
-                await using FileStream destination = new(temp, FileMode.Create, FileAccess.Write, FileShare.None);
+                using Stream source = await response.Content.ReadAsStreamAsync(cancellationToken);
+                using FileStream destination = new(temp, FileMode.Create, FileAccess.Write, FileShare.None);
 
                 byte[] buffer = new byte[81920];
                 long copied = 0;
@@ -189,7 +189,7 @@ public class UpdatePackageService
 
     private static async Task<string> ComputeSha256Async(string path, CancellationToken cancellationToken)
     {
-        await using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         byte[] digest = await SHA256.HashDataAsync(stream, cancellationToken);
         return Convert.ToHexString(digest);
     }

@@ -1,0 +1,8 @@
+namespace BackupToDriveService.Core.Licensing;
+
+public enum LicenseEdition
+{
+    Subscription,
+    Trial,
+    Perpetual
+}

@@ -1,0 +1,8 @@
+namespace BackupToDriveService.Core.Models;
+
+public enum JobState
+{
+    Idle,
+    Running,
+    Disabled
+}

@@ -1,0 +1,7 @@
+namespace BackupToDriveService.Core.Models;
+
+public enum SmsProvider
+{
+    Twilio,
+    GenericWebhook
+}

@@ -1,0 +1,10 @@
+namespace BackupToDriveService.Core.Scheduling;
+
+public enum TriggerKind
+{
+    Daily,
+    Weekly,
+    Interval,
+    Monthly,
+    OneTime
+}
