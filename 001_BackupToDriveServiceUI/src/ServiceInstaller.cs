@@ -155,8 +155,8 @@ namespace BackupToDriveService.UI
                 outTask.Wait(2000);
                 errTask.Wait(2000);
 
-                var error = errTask.IsCompletedSuccessfully ? errTask.Result : string.Empty;
-                var output = outTask.IsCompletedSuccessfully ? outTask.Result : string.Empty;
+                var error = errTask.Status == TaskStatus.RanToCompletion ? errTask.Result : string.Empty;
+                var output = outTask.Status == TaskStatus.RanToCompletion ? outTask.Result : string.Empty;
 
                 // On failure stderr is preferred; sc.exe often writes its error to stdout, which
                 // is used when stderr is blank.

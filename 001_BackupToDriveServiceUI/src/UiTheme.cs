@@ -56,7 +56,19 @@ namespace BackupToDriveService.UI
 
         /// <summary>96 DPI temel değerini mevcut monitör DPI'sına ölçekler.</summary>
         public static int Scale(System.Windows.Forms.Control control, int value96Dpi)
-            => (int)System.Math.Round(value96Dpi * control.DeviceDpi / 96.0);
+            => (int)System.Math.Round(value96Dpi * Dpi(control) / 96.0);
+
+        /// <summary>
+        /// Mono'nun WinForms'unda Control.DeviceDpi yoktur; orada ölçek 96 DPI sayılır.
+        /// </summary>
+        private static int Dpi(System.Windows.Forms.Control control)
+        {
+            try { return DeviceDpi(control); }
+            catch (System.MissingMethodException) { return 96; }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int DeviceDpi(System.Windows.Forms.Control control) => control.DeviceDpi;
 
         public static Color Lighten(Color c, double amount) => Blend(c, amount, lighten: true);
         public static Color Darken(Color c, double amount) => Blend(c, amount, lighten: false);

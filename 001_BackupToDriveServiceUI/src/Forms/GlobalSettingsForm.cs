@@ -401,7 +401,7 @@ public class GlobalSettingsForm : Form
         Password = _smtpPasswordBox.Text,
         FromAddress = _smtpFromBox.Text.Trim(),
         FromName = string.IsNullOrWhiteSpace(_smtpFromNameBox.Text) ? "Backup Servisi" : _smtpFromNameBox.Text.Trim(),
-        ToAddresses = _smtpToBox.Text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList()
+        ToAddresses = _smtpToBox.Text.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList()
     };
 
     // --- SMS sekmesi ---
@@ -485,7 +485,7 @@ public class GlobalSettingsForm : Form
             WebhookContentType = string.IsNullOrWhiteSpace(_webhookContentTypeBox.Text) ? "application/json" : _webhookContentTypeBox.Text.Trim(),
             WebhookBodyTemplate = _webhookBodyBox.Text,
             WebhookHeaders = headers,
-            ToPhoneNumbers = _smsToBox.Text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList()
+            ToPhoneNumbers = _smsToBox.Text.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList()
         };
     }
 

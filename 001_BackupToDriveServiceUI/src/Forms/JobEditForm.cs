@@ -77,7 +77,7 @@ namespace BackupToDriveService.UI.Forms
             StartPosition = FormStartPosition.CenterParent;
             // Window state is stored under the key "JobEdit". The key must stay the same for the
             // saved size and position to be restored.
-            FormStateStore.Attach(this, "JobEdit", resizable: false);
+            FormStateStore.Attach(this, "JobEdit", rememberLocation: false);
             MinimizeBox = false;
             DoubleBuffered = true;
             SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw, true);
@@ -417,7 +417,7 @@ namespace BackupToDriveService.UI.Forms
 
             dialog.Controls.Add(list);
             dialog.Controls.Add(addSelected);
-            FormStateStore.Attach(dialog, "SqlServicePicker", resizable: false);
+            FormStateStore.Attach(dialog, "SqlServicePicker", rememberLocation: false);
             dialog.ShowDialog(this);
         }
 
@@ -594,7 +594,6 @@ namespace BackupToDriveService.UI.Forms
             {
                 using var dialog = new FolderBrowserDialog
                 {
-                    UseDescriptionForTitle = true,
                     Description = $"Çoklu seçim penceresi açılamadı, tek klasör seçilebilir. ({ex.Message})"
                 };
                 chosen = dialog.ShowDialog(this) == DialogResult.OK ? new[] { dialog.SelectedPath } : Array.Empty<string>();
@@ -814,7 +813,7 @@ namespace BackupToDriveService.UI.Forms
                     Password = _protector.Encrypt(_smtpPasswordBox.Text),
                     FromAddress = _smtpFromBox.Text.Trim(),
                     FromName = "Backup Servisi",
-                    ToAddresses = _smtpToBox.Text.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList()
+                    ToAddresses = _smtpToBox.Text.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList()
                 }
                 : null;
 

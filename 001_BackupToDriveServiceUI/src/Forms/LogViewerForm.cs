@@ -122,7 +122,7 @@ public class LogViewerForm : Form
             _logCts?.Cancel();
         };
 
-        FormStateStore.Attach(this, "LogViewer", resizable: false);
+        FormStateStore.Attach(this, "LogViewer", rememberLocation: false);
         LoadHistory();
     }
 
@@ -270,13 +270,13 @@ public class LogViewerForm : Form
         }
     }
 
-    private static string DescribeResult(RunResult result) => result switch
+    internal static string DescribeResult(RunResult result) => result switch
     {
         RunResult.Success => "Başarılı",
-        RunResult.Failure => "Başarısız",
-        RunResult.DiskSpace => "Disk alanı yetersiz",
-        RunResult.Aborted => "İptal edildi",
-        RunResult.LicenseRestricted => "Lisans nedeniyle çalışmadı",
+        RunResult.Failed => "Başarısız",
+        RunResult.DiskSpaceAlert => "Disk alanı yetersiz",
+        RunResult.Cancelled => "İptal edildi",
+        RunResult.Skipped => "Lisans nedeniyle çalışmadı",
         _ => result.ToString()
     };
 
