@@ -86,6 +86,10 @@ public static class Program
                 services.AddSingleton<UpdateBackgroundService>();
                 services.AddHostedService(sp => sp.GetRequiredService<UpdateBackgroundService>());
                 services.AddHostedService<PipeServerHostedService>();
+                services.AddSingleton<LicenseRenewalService>();
+                services.AddHostedService(sp => sp.GetRequiredService<LicenseRenewalService>());
+                services.AddSingleton<LicenseNoticeService>();
+                services.AddHostedService(sp => sp.GetRequiredService<LicenseNoticeService>());
             })
             .Build();
     }

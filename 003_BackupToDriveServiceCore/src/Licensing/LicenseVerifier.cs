@@ -21,5 +21,13 @@ namespace BackupToDriveService.Core.Licensing
         {
             return SignedPayload.TryOpen<LicensePayload>(fileContent, PublicKeyBase64, MaxFormatVersion, out payload, out error);
         }
+
+        /// <summary>
+        /// Lisans sunucusunun yenileme yanıtı da lisans dosyaları gibi aynı anahtarla imzalıdır.
+        /// </summary>
+        public static bool TryVerifyRenewal(string responseContent, out LicenseRenewalResponse response, out string error)
+        {
+            return SignedPayload.TryOpen<LicenseRenewalResponse>(responseContent, PublicKeyBase64, MaxFormatVersion, out response, out error);
+        }
     }
 }
