@@ -52,6 +52,9 @@ namespace BackupToDriveService.UI
             grid.DefaultCellStyle.SelectionForeColor = Color.White;
             grid.DefaultCellStyle.Padding = new Padding(6, 4, 6, 4);
             grid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells;
+            // Mono does not grow auto-sized rows by the cell padding and clips the text away, so rows
+            // start tall enough for it; Windows sizes them from the content as before.
+            grid.RowTemplate.Height = Scale(grid, 30);
         }
 
         /// <summary>96 DPI temel değerini mevcut monitör DPI'sına ölçekler.</summary>
