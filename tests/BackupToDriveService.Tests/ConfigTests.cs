@@ -9,12 +9,6 @@ namespace BackupToDriveService.Tests;
 
 public class ConfigTests
 {
-    private static SecretProtector NewProtector()
-    {
-        var (key, iv) = SecretProtector.GenerateRandomKeyPair();
-        return new SecretProtector(key, iv);
-    }
-
     [Fact]
     public void ConfigStore_RoundTripsJobs_MigratesLegacyField_AndOldUpdateInterval()
     {
@@ -57,13 +51,13 @@ public class ConfigTests
     [Fact]
     public void SecretProtector_RoundTrips_AndGivesEmptyForForeignOrPlainValues()
     {
-        var protector = NewProtector();
+        var protector = Repo.NewProtector();
         var cipher = protector.Encrypt("gizli şifre");
 
         Assert.NotEqual("gizli şifre", cipher);
         Assert.True(protector.IsEncrypted(cipher));
         Assert.Equal("gizli şifre", protector.Decrypt(cipher));
-        Assert.Equal(string.Empty, NewProtector().Decrypt(cipher));
+        Assert.Equal(string.Empty, Repo.NewProtector().Decrypt(cipher));
         Assert.Equal(string.Empty, protector.Decrypt("düz metin"));
         Assert.False(protector.IsEncrypted("düz metin"));
         Assert.Equal(string.Empty, protector.Encrypt(string.Empty));
@@ -74,8 +68,8 @@ public class ConfigTests
     {
         using var sandbox = new DataRootSandbox();
         var store = new ConfigStore();
-        var legacy = NewProtector();
-        var current = NewProtector();
+        var legacy = Repo.NewProtector();
+        var current = Repo.NewProtector();
         var settings = new GlobalSettings();
         settings.Email.Password = legacy.Encrypt("smtp-eski");
         settings.Sms.TwilioAuthToken = current.Encrypt("twilio-yeni");
@@ -97,7 +91,7 @@ public class ConfigTests
     {
         using var sandbox = new DataRootSandbox();
         var store = new ConfigStore();
-        var protector = NewProtector();
+        var protector = Repo.NewProtector();
         var appSettings = Path.Combine(sandbox.TempDir, "appsettings.json");
         File.WriteAllText(appSettings, """
             {
@@ -130,8 +124,8 @@ public class ConfigTests
     public void ConfigPackage_WithSecretsAndPassphrase_OpensOnAnotherMachine_AndRefusesAWrongPassphrase()
     {
         using var sandbox = new DataRootSandbox();
-        var source = NewProtector();
-        var target = NewProtector();
+        var source = Repo.NewProtector();
+        var target = Repo.NewProtector();
         var settings = new GlobalSettings();
         settings.Email.Password = source.Encrypt("smtp-şifre");
         var jobs = new List<BackupJob> { new() { Name = "A", EmailOverride = new EmailSettingsData { Password = source.Encrypt("görev") } } };
@@ -157,7 +151,7 @@ public class ConfigTests
     public void ConfigPackage_WithoutSecrets_BlanksThem_AndSecretsNeedAPassphrase()
     {
         using var sandbox = new DataRootSandbox();
-        var protector = NewProtector();
+        var protector = Repo.NewProtector();
         var settings = new GlobalSettings();
         settings.Email.Password = protector.Encrypt("smtp-şifre");
         var path = Path.Combine(sandbox.TempDir, "paket.btdpkg");

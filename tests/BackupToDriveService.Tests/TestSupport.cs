@@ -191,6 +191,13 @@ public static class Repo
         }
     }
 
+    /// <summary>A protector with a fresh key, as a new installation has.</summary>
+    public static SecretProtector NewProtector()
+    {
+        var (key, iv) = SecretProtector.GenerateRandomKeyPair();
+        return new SecretProtector(key, iv);
+    }
+
     /// <summary>Waits until the condition holds or the time is up.</summary>
     public static bool WaitFor(Func<bool> condition, int timeoutMs = 10000)
     {

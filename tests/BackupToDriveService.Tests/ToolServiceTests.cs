@@ -15,8 +15,7 @@ public class ToolServiceTests
     {
         using var sandbox = new DataRootSandbox();
         var store = new ConfigStore();
-        var (key, iv) = SecretProtector.GenerateRandomKeyPair();
-        var protector = new SecretProtector(key, iv);
+        var protector = Repo.NewProtector();
         var exported = new BackupJob { Name = "A", EmailOverride = new EmailSettingsData { Password = protector.Encrypt("görev-şifresi") } };
         store.SaveJobs([exported]);
         store.SaveGlobalSettings(new GlobalSettings { Email = new EmailSettingsData { SmtpHost = "smtp.example" } });

@@ -54,17 +54,11 @@ public static class FormDriver
 
 public class UiTests
 {
-    private static SecretProtector NewProtector()
-    {
-        var (key, iv) = SecretProtector.GenerateRandomKeyPair();
-        return new SecretProtector(key, iv);
-    }
-
     [Fact]
     public void JobEditForm_RefusesAnEmptyName_AndSavesTheJobWithEncryptedSecrets()
     {
         using var sandbox = new DataRootSandbox();
-        var protector = NewProtector();
+        var protector = Repo.NewProtector();
         var job = new BackupJob();
         using var form = new JobEditForm(job, new GlobalSettings(), protector, isNew: true);
         using var boxes = new MessageBoxWatcher();
@@ -137,7 +131,7 @@ public class UiTests
         store.AppendHistory(job.Id, new RunHistoryEntry { StartedAt = start.AddDays(1), Result = RunResult.Skipped, ErrorMessage = "Yazılım etkinleştirilmedi" });
         store.AppendHistory(job.Id, new RunHistoryEntry { StartedAt = start.AddDays(2), Result = RunResult.Cancelled });
 
-        using var form = new LogViewerForm(new AppServices(store, NewProtector(), new PipeClient("btd-test-yok")), [job], job.Id);
+        using var form = new LogViewerForm(new AppServices(store, Repo.NewProtector(), new PipeClient("btd-test-yok")), [job], job.Id);
         var rows = form.Field<DataGridView>("_historyGrid").Rows.Cast<DataGridViewRow>()
             .Select(r => $"{r.Cells["Result"].Value}|{r.Cells["ZipSize"].Value}|{r.Cells["Error"].Value}").ToList();
 
@@ -147,7 +141,7 @@ public class UiTests
     [Fact]
     public void GlobalSettingsForm_SavesSecretsEncrypted()
     {
-        var protector = NewProtector();
+        var protector = Repo.NewProtector();
         var original = new GlobalSettings();
         using var form = new GlobalSettingsForm(original, protector);
 
@@ -175,13 +169,13 @@ public class UiTests
         store.SaveJobs([new BackupJob { Id = sandbox.Track(Guid.NewGuid()), Name = "Gece", Triggers = [new TriggerDefinition()] }]);
         using var service = new ServiceHost();
 
-        using var form = new MainForm(new AppServices(store, NewProtector(), service.Client));
+        using var form = new MainForm(new AppServices(store, Repo.NewProtector(), service.Client));
         form.Pump("PollAsync");
         var row = form.Field<DataGridView>("_jobsGrid").Rows[0];
         Assert.Equal(("Gece", "Her gün saat 02:00", "Bekliyor"), (row.Cells["Name"].Value, row.Cells["Triggers"].Value, row.Cells["State"].Value));
         Assert.Equal("Servis çalışıyor (" + BackupToDriveService.Core.AppVersion.Current + ")", form.Field<Label>("_statusServiceLabel").Text);
 
-        using var offline = new MainForm(new AppServices(store, NewProtector(), new PipeClient("btd-test-yok")));
+        using var offline = new MainForm(new AppServices(store, Repo.NewProtector(), new PipeClient("btd-test-yok")));
         offline.Pump("PollAsync");
         Assert.Equal("-", offline.Field<DataGridView>("_jobsGrid").Rows[0].Cells["State"].Value);
         Assert.StartsWith("Servise ulaşılamıyor", offline.Field<Label>("_jobsNotice").Text);
