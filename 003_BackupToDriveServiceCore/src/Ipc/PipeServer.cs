@@ -50,30 +50,38 @@ public class PipeServer
 
     private void AcceptLoop()
     {
+        NamedPipeServerStream? listening = null;
         while (!_stopping.IsCancellationRequested)
         {
-            NamedPipeServerStream? pipe = null;
             try
             {
-                pipe = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte);
+                // The next instance is made before the connected one is handed on, so there is
+                // always one waiting; clients never find the pipe gone between two connections.
+                var pipe = listening ?? CreateInstance();
+                listening = null;
                 pipe.WaitForConnection();
                 if (_stopping.IsCancellationRequested)
                 {
                     pipe.Dispose();
                     break;
                 }
-                var connection = pipe;
-                _ = Task.Run(() => ServeAsync(connection));
+                listening = CreateInstance();
+                _ = Task.Run(() => ServeAsync(pipe));
             }
             catch (Exception ex)
             {
-                pipe?.Dispose();
+                listening?.Dispose();
+                listening = null;
                 if (_stopping.IsCancellationRequested) break;
                 _logger.LogWarning(ex, "Boru bağlantısı kabul edilemedi.");
                 Thread.Sleep(500);
             }
         }
+        listening?.Dispose();
     }
+
+    private NamedPipeServerStream CreateInstance()
+        => new(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte);
 
     private async Task ServeAsync(NamedPipeServerStream pipe)
     {
