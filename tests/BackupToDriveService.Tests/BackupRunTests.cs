@@ -147,16 +147,18 @@ public class BackupRunTests
     }
 
     [Fact]
-    public void ServiceControlStandIn_FailsForUnknownService_AndTimesOut()
+    public async Task AnUnknownSqlService_FailsTheRunAtOnce_AndDetectionListsTheInstalledOnes()
     {
         using var sandbox = new DataRootSandbox();
-        var sql = new SqlServiceController(NullLogger<SqlServiceController>.Instance);
-        Assert.Throws<InvalidOperationException>(() => sql.StopService("YOK", 1));
-
         RegisterStoppableService("MSSQL$TEST");
-        using var sc = new ServiceController("MSSQL$TEST");
-        Assert.Throws<System.ServiceProcess.TimeoutException>(() => sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(200)));
-        Assert.Contains(SqlServiceController.DetectSqlServices(), s => s.ServiceName == "MSSQL$TEST" && s.Status == "Running");
+        var job = LocalJob(sandbox, sandbox.Dir("src"));
+        job.SqlServiceNames = ["YOK"];
+
+        var entry = await Build(job).Orchestrator.RunWithRetryAsync(CancellationToken.None);
+
+        Assert.Equal((RunResult.Failed, 1), (entry.Result, entry.AttemptCount));
+        Assert.Contains("YOK", entry.ErrorMessage);
+        Assert.Equal([("MSSQL$TEST", "SQL Server (TEST)", "Running")], SqlServiceController.DetectSqlServices());
     }
 
     /// <summary>Adds a running service without a program to the service-control stand-in, as sc.exe would.</summary>
