@@ -73,13 +73,13 @@ public class ServiceController : IDisposable
     {
         lock (FileLock)
         {
-            var all = Load();
-            var entry = Find(all) ?? throw NotFound();
+            // Status fails for an unknown service and records a service whose program has ended as stopped.
             if (Status == ServiceControllerStatus.Running)
             {
                 throw new InvalidOperationException($"Cannot start service {ServiceName} on computer '.'. An instance of the service is already running.");
             }
-            entry = Find(all = Load())!;
+            var all = Load();
+            var entry = Find(all)!;
             if (!string.IsNullOrWhiteSpace(entry.BinPath))
             {
                 var process = Process.Start(new ProcessStartInfo("mono", "\"" + entry.BinPath + "\"") { UseShellExecute = false })
