@@ -89,6 +89,23 @@ public class BackupRunTests
     }
 
     [Fact]
+    public async Task LocalFolderThatIsTheTempFolder_KeepsItsZip_AndPrunesOlderOnes()
+    {
+        using var sandbox = new DataRootSandbox();
+        var job = LocalJob(sandbox, sandbox.Dir("Veriler"));
+        job.LocalBackupFolder = job.TempFolder;
+        job.LocalRetentionCount = 1;
+        File.WriteAllText(Path.Combine(job.TempFolder, "Backup_old.zip"), "x");
+        Thread.Sleep(1100);
+
+        var entry = await Build(job).Orchestrator.RunWithRetryAsync(CancellationToken.None);
+
+        Assert.Equal(RunResult.Success, entry.Result);
+        Assert.StartsWith("Backup_", Path.GetFileName(Directory.GetFiles(job.TempFolder).Single()));
+        Assert.False(File.Exists(Path.Combine(job.TempFolder, "Backup_old.zip")));
+    }
+
+    [Fact]
     public async Task JobWithoutSources_FailsOnce_WithoutRetry()
     {
         using var sandbox = new DataRootSandbox();

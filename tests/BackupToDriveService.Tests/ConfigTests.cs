@@ -95,10 +95,10 @@ public class ConfigTests
         var appSettings = Path.Combine(sandbox.TempDir, "appsettings.json");
         File.WriteAllText(appSettings, """
             {
-              "BackupSettings": { "SourceFolder": "C:\\Veri", "TempFolder": "C:\\Temp", "LocalRetentionCount": 3, "SqlServiceNames": ["MSSQLSERVER", ""],
+              "BackupSettings": { "SourceFolder": "C:\\Veri", "TempFolder": "C:\\Temp", "LocalRetentionCount": 3, "RetentionCount": "60", "SqlServiceNames": ["MSSQLSERVER", "", 5],
                                   "Schedule": [ { "DayOfWeek": "Monday", "Time": "03:30" }, { "DayOfWeek": "Gün", "Time": "04:00" } ], "RunTime": "05:00" },
               "GoogleDriveSettings": { "OAuthClientId": "istemci", "OAuthClientSecret": "drive-sırrı", "DriveFolderId": "klasor1" },
-              "EmailSettings": { "SmtpHost": "smtp.example", "Password": "smtp-şifre", "ToAddresses": ["a@example.com"], "NotifyOnSuccess": false }
+              "EmailSettings": { "SmtpHost": "smtp.example", "SmtpPort": "587", "Password": "smtp-şifre", "ToAddresses": ["a@example.com", 7], "NotifyOnSuccess": false }
             }
             """);
 
@@ -108,6 +108,7 @@ public class ConfigTests
         Assert.Equal(["C:\\Veri"], job.SourceFolders);
         Assert.Equal("C:\\Temp", job.LocalBackupFolder);
         Assert.Equal(["MSSQLSERVER"], job.SqlServiceNames);
+        Assert.Equal(10, job.RetentionCount);
         Assert.Equal("klasor1", job.DriveFolderId);
         Assert.False(job.NotifyOnSuccess);
         var trigger = Assert.Single(job.Triggers);
@@ -117,6 +118,8 @@ public class ConfigTests
         Assert.Equal("drive-sırrı", protector.Decrypt(settings.GoogleDrive.OAuthClientSecret));
         Assert.Equal("smtp-şifre", protector.Decrypt(settings.Email.Password));
         Assert.NotEqual("smtp-şifre", settings.Email.Password);
+        Assert.Equal(587, settings.Email.SmtpPort);
+        Assert.Equal(["a@example.com"], settings.Email.ToAddresses);
         Assert.False(new LegacyConfigMigrator(protector, store).MigrateIfNeeded(appSettings));
     }
 

@@ -68,7 +68,7 @@ public class LegacyConfigMigrator
         {
             // Non-string entries become empty strings and are then dropped along with real empty
             // names.
-            job.SqlServiceNames = sqlNames.EnumerateArray().Select(x => x.GetString() ?? string.Empty).Where(s => s.Length > 0).ToList();
+            job.SqlServiceNames = sqlNames.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? x.GetString() ?? string.Empty : string.Empty).Where(s => s.Length > 0).ToList();
         }
 
         // Zamanlama iki farklı biçimde olabilir (Schedule dizisi ya da RunTime): mümkün olanı al.
@@ -130,7 +130,7 @@ public class LegacyConfigMigrator
             globalSettings.Email.FromName = GetString(email, "FromName", "Backup Servisi");
             if (email.TryGetProperty("ToAddresses", out var to) && to.ValueKind == JsonValueKind.Array)
             {
-                globalSettings.Email.ToAddresses = to.EnumerateArray().Select(x => x.GetString() ?? string.Empty).Where(s => s.Length > 0).ToList();
+                globalSettings.Email.ToAddresses = to.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? x.GetString() ?? string.Empty : string.Empty).Where(s => s.Length > 0).ToList();
             }
             job.NotifyOnSuccess = GetBool(email, "NotifyOnSuccess", true);
             job.NotifyOnFailure = GetBool(email, "NotifyOnFailure", true);
@@ -181,7 +181,7 @@ public class LegacyConfigMigrator
     private static int GetInt(JsonElement el, string prop, int fallback)
     {
         // Numbers outside the int range, or numbers sent as strings like "60", use the fallback.
-        return el.TryGetProperty(prop, out var value) && value.TryGetInt32(out var result) ? result : fallback;
+        return el.TryGetProperty(prop, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var result) ? result : fallback;
     }
 
     private static bool GetBool(JsonElement el, string prop, bool fallback)

@@ -196,13 +196,16 @@ public class BackupManager
 
     /// <summary>
     /// Geçici zip'i siler. Yedek hedeflere ulaştıktan SONRA çağrılmalıdır; aksi halde sonraki
-    /// denemede yeniden kullanılacak zip kaybolur.
+    /// denemede yeniden kullanılacak zip kaybolur. Görevin lokal yedek klasöründe duran zip, lokal
+    /// kopyanın kendisidir ve silinmez.
     /// </summary>
     public void FinalizeLocalBackup(string zipFilePath)
     {
         try
         {
-            if (File.Exists(zipFilePath))
+            bool isLocalCopy = !string.IsNullOrWhiteSpace(_job.LocalBackupFolder) &&
+                Path.GetFullPath(Path.Combine(_job.LocalBackupFolder, Path.GetFileName(zipFilePath))) == Path.GetFullPath(zipFilePath);
+            if (File.Exists(zipFilePath) && !isLocalCopy)
             {
                 File.Delete(zipFilePath);
                 _logger.LogInformation("Geçici zip silindi: {ZipFilePath}", zipFilePath);
