@@ -10,8 +10,8 @@ namespace BackupToDriveService.Service;
 
 /// <summary>
 /// Lisans durumuna göre LicenseNoticePlanner'ın planladığı uyarıyı genel e-posta ayarlarıyla
-/// gönderir. Her uyarı anahtarı (ör. "expiry-14") bir kez gider; son gönderilen anahtar
-/// AppPaths.LicenseNotifyStateFile'da tutulur.
+/// gönderir. Her lisansın her uyarı anahtarı (ör. "expiry-14") bir kez gider; son gönderilen anahtar,
+/// gönderildiği lisansın kimliği ve bitiş tarihiyle birlikte AppPaths.LicenseNotifyStateFile'da tutulur.
 /// </summary>
 public class LicenseNoticeService : BackgroundService
 {
@@ -60,7 +60,9 @@ public class LicenseNoticeService : BackgroundService
     public async Task<bool> SendNoticeIfDueAsync(LicenseEvaluation evaluation, DateTimeOffset now, CancellationToken cancellationToken)
     {
         var notice = LicenseNoticePlanner.Plan(evaluation, now);
-        if (notice is null || notice.Key == LoadLastKey())
+        // Yenilenen lisansın ilk uyarısı eski lisansa son gidenle aynı anahtarı taşıyabilir; lisansla birlikte karşılaştırılır.
+        var sentKey = $"{notice?.Key}|{evaluation.LicenseId}|{evaluation.ExpiresUtc:O}";
+        if (notice is null || sentKey == LoadLastKey())
         {
             return false;
         }
@@ -74,7 +76,7 @@ public class LicenseNoticeService : BackgroundService
 
         var notifier = new EmailNotifier(_loggerFactory.CreateLogger<EmailNotifier>(), email, settings.Templates, "Lisans", false, false);
         await notifier.SendSystemNoticeAsync(notice.Subject, notice.Body, cancellationToken);
-        SaveLastKey(notice.Key);
+        SaveLastKey(sentKey);
         _logger.LogInformation("Lisans uyarısı gönderildi: {Key}", notice.Key);
         return true;
     }

@@ -63,7 +63,7 @@ public class LicenseRenewalTests
     }
 
     [Fact]
-    public async Task APlannedNotice_IsMailedOncePerKey()
+    public async Task APlannedNotice_IsMailedOncePerKeyAndLicence()
     {
         using var sandbox = new DataRootSandbox();
         using var smtp = new FakeSmtpServer();
@@ -73,12 +73,13 @@ public class LicenseRenewalTests
         using var service = new ServiceHost();
         var notices = service.Get<LicenseNoticeService>();
         var now = DateTimeOffset.UtcNow;
-        LicenseEvaluation Expiring(int days) => LicenseEvaluator.Evaluate(
-            new LicensePayload { LicenseId = "L-7", Customer = "Müşteri", ExpiresUtc = now.AddDays(days), Fingerprint = MachineFingerprint.Current },
-            MachineFingerprint.Current, now, null);
+        var expiry = now.AddDays(10);
+        Task<bool> SendAt(DateTimeOffset expires, DateTimeOffset when) => notices.SendNoticeIfDueAsync(LicenseEvaluator.Evaluate(
+            new LicensePayload { LicenseId = "L-7", Customer = "Müşteri", ExpiresUtc = expires, Fingerprint = MachineFingerprint.Current },
+            MachineFingerprint.Current, when, null), when, CancellationToken.None);
 
-        Assert.True(await notices.SendNoticeIfDueAsync(Expiring(10), now, CancellationToken.None));
-        Assert.False(await notices.SendNoticeIfDueAsync(Expiring(9), now, CancellationToken.None));
+        Assert.True(await SendAt(expiry, now));
+        Assert.False(await SendAt(expiry, now.AddDays(1)));
         Assert.False(await notices.SendNoticeIfDueAsync(LicenseEvaluator.Evaluate(new LicensePayload { Fingerprint = MachineFingerprint.Current }, MachineFingerprint.Current, now, null), now, CancellationToken.None));
 
         Assert.True(Repo.WaitFor(() => smtp.Messages.Count == 1));
@@ -86,7 +87,8 @@ public class LicenseRenewalTests
         Assert.Equal("[BackupToDrive] Lisansınız 10 gün sonra doluyor", mail.Subject);
         Assert.Contains("Lisans no     : L-7", mail.TextBody);
 
-        Assert.True(await notices.SendNoticeIfDueAsync(Expiring(3), now, CancellationToken.None));
+        // The renewed licence's "expiry-14" is the key last sent for the old one, and still goes out.
+        Assert.True(await SendAt(expiry.AddYears(1), expiry.AddYears(1).AddDays(-10)));
         Assert.True(Repo.WaitFor(() => smtp.Messages.Count == 2));
     }
 }

@@ -102,7 +102,9 @@ public class LicensingTests
         using var sandbox = new DataRootSandbox();
         var clock = new TrustedClock();
         Assert.False(clock.ClockLooksRolledBack);
-        Assert.True(File.Exists(AppPaths.TimeAnchorFile) || clock.EffectiveUtcNow <= DateTimeOffset.UtcNow);
+        var before = DateTimeOffset.UtcNow;
+        Assert.InRange(clock.EffectiveUtcNow, before, DateTimeOffset.UtcNow);
+        Assert.True(File.Exists(AppPaths.TimeAnchorFile));
 
         var future = DateTimeOffset.UtcNow.AddDays(3);
         File.WriteAllText(AppPaths.TimeAnchorFile, JsonSerializer.Serialize(new { LatestSeenUtc = future }));

@@ -10,7 +10,7 @@ namespace BackupToDriveService.UI.Class
     {
         private readonly GoogleDriveService _driveService;
         private readonly TreeView _tree = new() { Dock = DockStyle.Fill, HideSelection = false };
-        private readonly Label _statusLabel = new() { Dock = DockStyle.Bottom, AutoSize = true, ForeColor = Color.DimGray, Padding = new Padding(6) };
+        private readonly Label _statusLabel = new() { Dock = DockStyle.Bottom, ForeColor = Color.DimGray, Padding = new Padding(6) };
         private readonly Button _okButton = new() { Text = "Seç", DialogResult = DialogResult.OK, AutoSize = true, Enabled = false };
 
         public string SelectedFolderId { get; private set; } = string.Empty;
@@ -39,11 +39,16 @@ namespace BackupToDriveService.UI.Class
             root.Nodes.Add(new TreeNode("Yükleniyor..."));
             _tree.Nodes.Add(root);
             _tree.BeforeExpand += async (_, e) => await LoadChildrenAsync(e.Node);
+            // Yalnızca klasör düğümleri (Tag'de kimlik) seçilebilir; "Yükleniyor..." yer tutucusu seçilemez.
             _tree.AfterSelect += (_, e) =>
             {
-                SelectedFolderId = (string)e.Node.Tag;
-                _okButton.Enabled = true;
+                SelectedFolderId = e.Node.Tag as string ?? string.Empty;
+                _okButton.Enabled = e.Node.Tag is string;
             };
+            // Uzun durum satırı (ör. hata iletisi) pencere genişliğinde alt satırlara kayar, kesilmez.
+            EventHandler fitStatus = (_, _) => _statusLabel.Height = _statusLabel.GetPreferredSize(new Size(ClientSize.Width, 0)).Height;
+            _statusLabel.TextChanged += fitStatus;
+            Resize += fitStatus;
             Shown += (_, _) => root.Expand();
         }
 
