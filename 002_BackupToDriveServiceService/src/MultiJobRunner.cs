@@ -383,8 +383,6 @@ public class MultiJobRunner : BackgroundService
                         st.CurrentAttempt = 0;
                         st.Phase = BackupPhase.Idle;
                         st.ProgressPercent = -1;
-                        // On a failed run history is not written and NextRunAt stays past due, so
-                        // the job comes up again on the next loop pass.
                         st.NextRunAt = job.Triggers.GetNextRun(DateTime.Now);
                     }
                 }
@@ -392,6 +390,16 @@ public class MultiJobRunner : BackgroundService
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Görev çalıştırılırken beklenmeyen hata: {JobName}", job.Name);
+                // History is not written for such a run, but the job leaves Running and waits for
+                // its next time, so the loop does not start it again at once.
+                lock (_stateLock)
+                {
+                    if (_statuses.TryGetValue(job.Id, out var st))
+                    {
+                        st.State = job.Enabled ? JobState.Idle : JobState.Disabled;
+                        st.NextRunAt = job.Triggers.GetNextRun(DateTime.Now);
+                    }
+                }
             }
         }
         finally

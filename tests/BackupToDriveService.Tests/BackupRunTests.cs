@@ -9,11 +9,11 @@ namespace BackupToDriveService.Tests;
 /// <summary>A backup run as the service wires it: BackupOrchestrator over BackupManager, to a local folder.</summary>
 public class BackupRunTests
 {
-    private static (BackupOrchestrator Orchestrator, ListLogger<BackupManager> Log) Build(BackupJob job)
+    private static (BackupOrchestrator Orchestrator, ListLogger<BackupManager> Log) Build(BackupJob job, GoogleDriveSettingsData? drive = null)
     {
         var log = new ListLogger<BackupManager>();
         var sql = new SqlServiceController(NullLogger<SqlServiceController>.Instance);
-        var manager = new BackupManager(log, job, new GoogleDriveService(NullLogger<GoogleDriveService>.Instance, new GoogleDriveSettingsData()), sql);
+        var manager = new BackupManager(log, job, new GoogleDriveService(NullLogger<GoogleDriveService>.Instance, drive ?? new GoogleDriveSettingsData()), sql);
         var email = new EmailNotifier(NullLogger<EmailNotifier>.Instance, new EmailSettingsData { Enabled = false }, new NotificationTemplates(), job.Name, true, true);
         return (new BackupOrchestrator(NullLogger<BackupOrchestrator>.Instance, job, manager, email, sql), log);
     }
@@ -134,6 +134,32 @@ public class BackupRunTests
         Assert.Contains("Hiçbir kaynak klasöre erişilemedi", unreachable.ErrorMessage);
         Assert.Equal((RunResult.Failed, 1), (untargeted.Result, untargeted.AttemptCount));
         Assert.Contains("En az biri", untargeted.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task ADriveUploadThatDoesNotComplete_IsRetried()
+    {
+        using var sandbox = new DataRootSandbox();
+        // A service account whose token endpoint on this machine does not answer, so the upload
+        // stops before it reaches Drive, as it would on a dropped network.
+        var pem = new System.Diagnostics.Process { StartInfo = { FileName = "openssl", Arguments = "genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:1024", UseShellExecute = false, RedirectStandardOutput = true } };
+        pem.Start();
+        var keyFile = Path.Combine(sandbox.TempDir, "hesap.json");
+        File.WriteAllText(keyFile, System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, string>
+        {
+            ["type"] = "service_account",
+            ["client_email"] = "yedek@example.iam.gserviceaccount.com",
+            ["private_key"] = pem.StandardOutput.ReadToEnd(),
+            ["token_uri"] = $"http://127.0.0.1:{LocalHttpServer.FreePort()}/token"
+        }));
+        var job = LocalJob(sandbox, sandbox.Dir("src"));
+        job.DriveFolderId = "klasor";
+        job.RetryCount = 1;
+
+        var entry = await Build(job, new GoogleDriveSettingsData { AuthMethod = "ServiceAccount", ServiceAccountKeyPath = keyFile }).Orchestrator.RunWithRetryAsync(CancellationToken.None);
+
+        Assert.Equal((RunResult.Failed, 2), (entry.Result, entry.AttemptCount));
+        Assert.StartsWith("Google Drive'a yükleme başarısız oldu", entry.ErrorMessage);
     }
 
     [Fact]

@@ -23,6 +23,9 @@ public class NotifierTests
         Assert.Contains("2. denemede", mail.TextBody);
         Assert.Contains("C:\\Yok atlandı", mail.TextBody);
 
+        await notifier.SendSuccessEmailAsync(1, new TimeSpan(1, 5, 0), 1536, null, CancellationToken.None);
+        Assert.Contains("Süre       : 1:05:00", MimeKit.MimeMessage.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(smtp.Messages[1]))).TextBody);
+
         var (ok, error) = await new EmailNotifier(NullLogger<EmailNotifier>.Instance, new EmailSettingsData(), new NotificationTemplates(), "X", true, true).SendTestEmailAsync(CancellationToken.None);
         Assert.False(ok);
         Assert.Contains("SmtpHost", error);
@@ -54,6 +57,9 @@ public class NotifierTests
         settings.WebhookMethod = "GET";
         Assert.True((await notifier.SendTestSmsAsync(CancellationToken.None)).Success);
         Assert.StartsWith("GET /sms?to=%2B905551112233&text=BackupToDriveService", hook.Requests[2]);
+
+        await new SmsNotifier(NullLogger<SmsNotifier>.Instance, settings, new NotificationTemplates(), "Muhasebe", true, true).SendSuccessSmsAsync(new TimeSpan(1, 5, 0), 10, CancellationToken.None);
+        Assert.Contains("(1:05:00, ", Uri.UnescapeDataString(hook.Requests[4]));
 
         using var refusing = new LocalHttpServer("kota doldu", 500);
         settings.WebhookUrl = refusing.Url;

@@ -277,6 +277,11 @@ public class GlobalSettingsForm : Form
         }
 
         var waiting = new WaitingForm("Tarayıcı açılıyor, Google hesabınızla giriş yapıp izin verin...\n(\"Google bu uygulamayı doğrulamadı\" uyarısı çıkarsa Gelişmiş > Git ile devam edin.)");
+        // Closing the waiting window, or five minutes without an answer from the browser, cancels
+        // the sign-in, so an abandoned consent page does not leave it waiting for ever.
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMinutes(5));
+        waiting.ControlBox = true;
+        waiting.FormClosed += (_, _) => cancel.Cancel();
         waiting.Show(this);
         // This pumps pending messages so the waiting window paints before the await takes over the
         // UI thread.
@@ -299,7 +304,7 @@ public class GlobalSettingsForm : Form
                 secrets,
                 [DriveService.Scope.Drive],
                 "backup-service-user",
-                CancellationToken.None,
+                cancel.Token,
                 store);
 
             waiting.Close();

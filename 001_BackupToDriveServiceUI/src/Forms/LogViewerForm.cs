@@ -218,8 +218,8 @@ public class LogViewerForm : Form
     }
 
     /// <summary>
-    /// A cheap fingerprint of the per-job history files (mtime+length), so the periodic
-    /// poll can skip re-reading/re-building the grid when nothing changed.
+    /// A cheap fingerprint of the job names and per-job history files (mtime+length), so the
+    /// periodic poll can skip re-reading/re-building the grid when nothing changed.
     /// </summary>
     private string ComputeHistorySignature()
     {
@@ -228,7 +228,7 @@ public class LogViewerForm : Form
         {
             var path = AppPaths.HistoryFile(j.Id);
             var f = new FileInfo(path);
-            parts.Add(f.Exists ? $"{path}:{f.LastWriteTimeUtc.Ticks}:{f.Length}" : $"{path}:-");
+            parts.Add(f.Exists ? $"{j.Name}:{path}:{f.LastWriteTimeUtc.Ticks}:{f.Length}" : $"{j.Name}:{path}:-");
         }
 
         return string.Join("|", parts);

@@ -45,10 +45,9 @@ namespace BackupToDriveService.UI.Interop
                     results.GetItemAt(i, out IShellItem item);
                     try
                     {
-                        // Items with no file-system path (virtual shell folders) give no usable
-                        // path and are skipped by the blank check below.
-                        item.GetDisplayName(SIGDN_FILESYSPATH, out string path);
-                        if (!string.IsNullOrWhiteSpace(path)) paths.Add(path);
+                        // Items with no file-system path (virtual shell folders) return a failing
+                        // HRESULT and are skipped, as are blank paths.
+                        if (item.GetDisplayName(SIGDN_FILESYSPATH, out string path) == 0 && !string.IsNullOrWhiteSpace(path)) paths.Add(path);
                     }
                     finally { Marshal.ReleaseComObject(item); }
                 }
@@ -105,7 +104,7 @@ namespace BackupToDriveService.UI.Interop
         {
             void BindToHandler(nint bindCtx, ref Guid bhid, ref Guid riid, out nint ppv);
             void GetParent(out IShellItem parent);
-            void GetDisplayName(uint sigdnName, [MarshalAs(UnmanagedType.LPWStr)] out string name);
+            [PreserveSig] int GetDisplayName(uint sigdnName, [MarshalAs(UnmanagedType.LPWStr)] out string name);
             void GetAttributes(uint mask, out uint attributes);
             void Compare(IShellItem other, uint hint, out int order);
         }

@@ -57,7 +57,9 @@ public static class InstallationKeyStore
             catch (IOException)
             {
                 // On IOException the other writer's key is read back and used; if nothing readable
-                // exists, the original exception is rethrown.
+                // exists, the original exception is rethrown. The short wait lets that writer, which
+                // holds the file open from its creation, finish writing the key first.
+                Thread.Sleep(500);
                 existing = TryRead();
                 if (existing != null)
                 {

@@ -33,7 +33,8 @@ public class LegacyConfigMigrator
             return false;
         }
 
-        using var doc = JsonDocument.Parse(File.ReadAllText(legacyAppSettingsPath));
+        // Comments and trailing commas are allowed, as in any appsettings.json.
+        using var doc = JsonDocument.Parse(File.ReadAllText(legacyAppSettingsPath), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
         var root = doc.RootElement;
 
         // Without a BackupSettings section nothing is written, so no empty job is created.

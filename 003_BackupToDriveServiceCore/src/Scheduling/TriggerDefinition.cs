@@ -67,7 +67,7 @@ public class TriggerDefinition
             return $"{(int)period.TotalHours} saatte bir";
         }
 
-        // hh shows only the hours part below a day, so 1 day 2 h displays as 02:00.
-        return $"{period:hh\\:mm} sürede bir";
+        // Whole hours are counted past a day, so 1 day 2 h displays as 26:00.
+        return $"{(int)period.TotalHours:00}:{period:mm} sürede bir";
     }
 }

@@ -189,8 +189,8 @@ public class BackupOrchestrator
     }
 
     /// <summary>
-    /// Access, missing-folder and InvalidOperationException errors are not retried; note the Drive
-    /// upload also throws InvalidOperationException when the upload does not complete.
+    /// Access, missing-folder and InvalidOperationException errors are not retried; a Drive upload
+    /// that does not complete throws IOException and is retried.
     /// </summary>
     private static bool IsPermanentFailure(Exception ex) => ex is
         UnauthorizedAccessException or

@@ -151,10 +151,10 @@ public class GoogleDriveService
         var uploadResult = await request.UploadAsync(cancellationToken);
 
         // UploadAsync reports failure through its status instead of throwing, so it is turned into
-        // an exception here.
+        // an IOException here, which the orchestrator retries like other transfer errors.
         if (uploadResult.Status != UploadStatus.Completed)
         {
-            throw new InvalidOperationException("Google Drive'a yükleme başarısız oldu: " + uploadResult.Exception?.Message);
+            throw new IOException("Google Drive'a yükleme başarısız oldu: " + uploadResult.Exception?.Message, uploadResult.Exception);
         }
 
         _logger.LogInformation("Yüklendi: {FileName} (Drive ID: {FileId})", request.ResponseBody.Name, request.ResponseBody.Id);

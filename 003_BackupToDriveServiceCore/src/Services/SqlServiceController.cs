@@ -75,11 +75,15 @@ public class SqlServiceController
     /// </summary>
     public static List<(string ServiceName, string DisplayName, string Status)> DetectSqlServices()
     {
-        return ServiceController.GetServices()
+        var services = ServiceController.GetServices();
+        var found = services
             .Where(s => s.ServiceName.Contains("SQL", StringComparison.OrdinalIgnoreCase)
                      || s.DisplayName.Contains("SQL", StringComparison.OrdinalIgnoreCase))
             .Select(s => (s.ServiceName, s.DisplayName, s.Status.ToString()))
             .OrderBy(s => s.ServiceName)
             .ToList();
+        // Every controller holds a service handle, so each one is released once read.
+        foreach (var service in services) service.Dispose();
+        return found;
     }
 }
