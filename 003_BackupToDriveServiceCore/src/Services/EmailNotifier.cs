@@ -137,7 +137,7 @@ public class EmailNotifier
             ["DateTime"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
             ["Attempt"] = attempt.ToString(),
             ["MaxAttempts"] = maxAttempts.ToString(),
-            ["Duration"] = duration.HasValue ? (duration.Value.TotalHours >= 1 ? $"{(int)duration.Value.TotalHours}:{duration.Value:mm\\:ss}" : duration.Value.ToString(@"mm\:ss")) : string.Empty,
+            ["Duration"] = duration.HasValue ? NotificationTemplateEngine.FormatDuration(duration.Value) : string.Empty,
             ["ZipSize"] = NotificationTemplateEngine.FormatBytes(zipSizeBytes),
             ["ZipSizeBytes"] = zipSizeBytes.ToString(),
             ["ErrorMessage"] = errorMessage ?? string.Empty,

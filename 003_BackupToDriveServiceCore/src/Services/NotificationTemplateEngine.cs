@@ -55,4 +55,10 @@ public static class NotificationTemplateEngine
 
         return $"{size:0.##} {suffixes[index]} ({bytes:N0} bayt)";
     }
+
+    /// <summary>
+    /// Under an hour gives mm:ss; from an hour on, whole hours lead, so 1 h 5 min gives "1:05:00".
+    /// </summary>
+    public static string FormatDuration(TimeSpan duration)
+        => duration.TotalHours >= 1 ? $"{(int)duration.TotalHours}:{duration:mm\\:ss}" : duration.ToString(@"mm\:ss");
 }

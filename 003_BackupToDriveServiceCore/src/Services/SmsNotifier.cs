@@ -101,7 +101,7 @@ public class SmsNotifier
         {
             ["JobName"] = _jobName,
             ["DateTime"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-            ["Duration"] = duration.HasValue ? (duration.Value.TotalHours >= 1 ? $"{(int)duration.Value.TotalHours}:{duration.Value:mm\\:ss}" : duration.Value.ToString(@"mm\:ss")) : string.Empty,
+            ["Duration"] = duration.HasValue ? NotificationTemplateEngine.FormatDuration(duration.Value) : string.Empty,
             ["ZipSize"] = NotificationTemplateEngine.FormatBytes(zipSizeBytes),
             ["ErrorMessage"] = errorMessage ?? string.Empty,
             ["DriveName"] = driveName ?? string.Empty,
