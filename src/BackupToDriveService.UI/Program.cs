@@ -16,11 +16,10 @@ namespace BackupToDriveService.UI
             // This must run before any form or message box is created.
             ApplicationConfiguration.Initialize();
 
-            var builder = new ConfigurationBuilder()
+            var configuration = new ConfigurationBuilder()
                 .SetBasePath(AppContext.BaseDirectory)
-                .AddJsonFile("appsettings.json", optional: true);
-
-            var configuration = builder.Build();
+                .AddJsonFile("appsettings.json", optional: true)
+                .Build();
 
             // Makine başına şifreleme anahtarı
             SecretProtector protector;

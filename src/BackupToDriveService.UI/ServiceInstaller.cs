@@ -102,7 +102,7 @@ namespace BackupToDriveService.UI
         /// </summary>
         public static (bool Success, string? Error) Install(string exePath)
         {
-            if (!System.IO.File.Exists(exePath))
+            if (!File.Exists(exePath))
                 return (false, $"Servis exe dosyası bulunamadı: {exePath}");
 
             // sc.exe needs a space after "binPath=", "start=" and "DisplayName="; the path is

@@ -47,12 +47,12 @@ public class BackupManager
     public async Task RunBackupAsync(string zipFilePath, CancellationToken cancellationToken)
     {
         if (_job.SourceFolders.Count == 0)
-            throw new InvalidOperationException($"Bu görev için hiç kaynak klasör tanımlı değil.");
+            throw new InvalidOperationException("Bu görev için hiç kaynak klasör tanımlı değil.");
 
         // Existence is checked at this moment; a folder that vanishes later fails while the tree
         // is listed.
-        List<string> accessibleSourceFolders = _job.SourceFolders.Where(System.IO.Directory.Exists).ToList();
-        List<string> skippedSourceFolders = _job.SourceFolders.Where(f => !System.IO.Directory.Exists(f)).ToList();
+        List<string> accessibleSourceFolders = _job.SourceFolders.Where(Directory.Exists).ToList();
+        List<string> skippedSourceFolders = _job.SourceFolders.Where(f => !Directory.Exists(f)).ToList();
 
         SkippedSourceFolders = skippedSourceFolders;
 
@@ -69,7 +69,7 @@ public class BackupManager
         bool driveEnabled = !string.IsNullOrWhiteSpace(_job.DriveFolderId);
         if (!driveEnabled && string.IsNullOrWhiteSpace(_job.LocalBackupFolder))
             throw new InvalidOperationException(
-                $"Bu görev için ne Google Drive hedef klasörü ne de lokal yedek klasörü tanımlı. En az biri girilmelidir.");
+                "Bu görev için ne Google Drive hedef klasörü ne de lokal yedek klasörü tanımlı. En az biri girilmelidir.");
 
         Directory.CreateDirectory(_job.TempFolder);
 

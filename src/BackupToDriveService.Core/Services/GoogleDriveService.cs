@@ -104,15 +104,13 @@ public class GoogleDriveService
         // fullPath true makes the store use the configured path as is rather than a folder under
         // the user profile.
         var fileDataStore = new FileDataStore(_settings.OAuthTokenStorePath, fullPath: true);
-        var credential = await GoogleWebAuthorizationBroker.AuthorizeAsync(
+        return await GoogleWebAuthorizationBroker.AuthorizeAsync(
             secrets,
             new[] { DriveService.Scope.Drive },
             OAuthUserId,
             cancellationToken,
             fileDataStore,
             codeReceiver: null).ConfigureAwait(false);
-
-        return credential;
     }
 
     public async Task UploadFileAsync(string localFilePath, string driveFileName, string driveFolderId, IProgress<int>? percentProgress, CancellationToken cancellationToken)

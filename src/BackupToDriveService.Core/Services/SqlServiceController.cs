@@ -25,7 +25,7 @@ public class SqlServiceController
     /// </summary>
     public void StartServices(IReadOnlyList<string> serviceNames, int timeoutSeconds)
     {
-        foreach (var name in ((IEnumerable<string>)serviceNames).Reverse())
+        foreach (var name in serviceNames.Reverse())
         {
             StartService(name, timeoutSeconds);
         }
