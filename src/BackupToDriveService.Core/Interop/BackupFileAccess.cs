@@ -76,7 +76,8 @@ public static class BackupFileAccess
         }
     }
 
-    [StructLayout(LayoutKind.Sequential)]
+    /// <summary>TOKEN_PRIVILEGES with one LUID_AND_ATTRIBUTES: LUID is 4-byte aligned, so Luid sits at offset 4.</summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct TokenPrivileges
     {
         public uint PrivilegeCount;
