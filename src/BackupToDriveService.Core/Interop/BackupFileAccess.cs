@@ -76,7 +76,7 @@ public static class BackupFileAccess
         }
     }
 
-    /// <summary>TOKEN_PRIVILEGES with one LUID_AND_ATTRIBUTES: LUID is 4-byte aligned, so Luid sits at offset 4.</summary>
+    /// <summary>Tek LUID_AND_ATTRIBUTES girdili TOKEN_PRIVILEGES: LUID 4 bayta hizalıdır, Luid 4. bayttan başlar.</summary>
     [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct TokenPrivileges
     {
